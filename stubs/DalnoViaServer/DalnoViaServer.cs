@@ -214,6 +214,7 @@ namespace BrisaRel.Stubs
                 return fail("Invalid request signature");
 
             JArray transactions = (JArray)account["transactions"];
+            JToken subscription = account["subscriptions"].FirstOrDefault(s => (string)s["sReferenceNumber"] == fields["sReferenceNumber"]);
             JObject reply = new JObject();
             reply["status"] = "OK";
             switch (action)
@@ -235,23 +236,22 @@ namespace BrisaRel.Stubs
                     return page(reply, "subscriptions", account["subscriptions"].Where(s => (string)s["role"] == "sold"), fields);
                 case "purchasedSubscriptions":
                     return page(reply, "subscriptions", account["subscriptions"].Where(s => (string)s["role"] == "purchased"), fields);
+                case "subscriptionTransactions":
+                    if (subscription == null)
+                        return fail("Subscription not found");
+                    reply["transactions"] = new JArray(transactions.Where(t => (string)t["sReferenceNumber"] == fields["sReferenceNumber"]));
+                    return reply;
+                case "cancelSubscription":
+                    if (subscription == null)
+                        return fail("Subscription not found");
+                    if ((string)subscription["state"] != "active")
+                        return fail("Subscription is already canceled");
+                    subscription["state"] = "canceled";
+                    reply.Merge(subscription);
+                    return reply;
+                default:
+                    return fail("Unknown action");
             }
-
-            JToken subscription = account["subscriptions"].FirstOrDefault(s => (string)s["sReferenceNumber"] == fields["sReferenceNumber"]);
-            if (action == "subscriptionTransactions" && subscription != null)
-            {
-                reply["transactions"] = new JArray(transactions.Where(t => (string)t["sReferenceNumber"] == fields["sReferenceNumber"]));
-                return reply;
-            }
-            if (action == "cancelSubscription" && subscription != null)
-            {
-                if ((string)subscription["state"] != "active")
-                    return fail("Subscription is already canceled");
-                subscription["state"] = "canceled";
-                reply.Merge(subscription);
-                return reply;
-            }
-            return fail(action == "subscriptionTransactions" || action == "cancelSubscription" ? "Subscription not found" : "Unknown action");
         }
 
         protected JObject transfer(NameValueCollection fields, JObject reply)
