@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using BrisaRel.Api;
 using BrisaRel.Api.Agents;
@@ -36,6 +37,20 @@ namespace BrisaRel.Tests
 
             DalnoViaException err = Assert.Throws<DalnoViaException>(() => agent.GetTransfer("receiver@test.com", 1000, "USD", "Test payment"));
             Assert.Equal("Insufficient funds", err.Message);
+
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            CultureInfo.CurrentCulture = comma;
+            try
+            {
+                agent.GetTransfer("receiver@test.com", 0.5, "USD", "Test payment");
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Equal(240.0, agent.GetBalance("USD"));
         }
 
         [Fact]
@@ -49,7 +64,10 @@ namespace BrisaRel.Tests
         public void HistoryWithAndWithoutPaging()
         {
             Assert.Equal(3, ((JArray)((JObject)agent.GetHistory(null))["transactions"]).Count);
-            Assert.Equal(2, ((JArray)((JObject)agent.GetHistory(fields("iRowsPerPage", "2")))["transactions"]).Count);
+            SortedDictionary<string, string> paging = fields("iRowsPerPage", "2");
+            Assert.Equal(2, ((JArray)((JObject)agent.GetHistory(paging))["transactions"]).Count);
+            paging["iCurrentPage"] = "2";
+            Assert.Single((JArray)((JObject)agent.GetHistory(paging))["transactions"]);
         }
 
         [Fact]

@@ -112,7 +112,7 @@ namespace BrisaRel.Api.Agents
             SortedDictionary<string, string> parameters = new SortedDictionary<string, string>(StringComparer.Ordinal);
 
             parameters.Add("payeeEmail", payeeEmail.ToString());
-            parameters.Add("amount", amount.ToString());
+            parameters.Add("amount", amount.ToString(System.Globalization.CultureInfo.InvariantCulture));
             parameters.Add("currency", currency.ToString());
             parameters.Add("details", details.ToString());
 
@@ -179,11 +179,13 @@ namespace BrisaRel.Api.Agents
             data["account_name"] = auth.AccountName;
             data["api_id"] = auth.ApiId;
             data["ts"] = DalnoViaUtil.Time().ToString();
+            data.Remove("h");
 
             List<string> aux = new List<string>();
             // Values are taken in the dictionary's key order. For example, the keys {account_name,
             // api_id, currency, id, ts, version} produce the string pass|name|apiId|USD|id|ts|1.3.
-            // The "h" field is added afterwards, so it is not part of its own hash.
+            // A previous call's "h" field is removed above and the new one is added afterwards, so it
+            // is not part of its own hash.
             foreach (KeyValuePair<string, string> kvp in data)
             {
                 aux.Add(kvp.Value);

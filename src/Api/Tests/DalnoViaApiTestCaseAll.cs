@@ -205,8 +205,8 @@ namespace BrisaRel.Api.Tests
         }
 
         /// <summary>
-        /// Sends a live transfer of 1 USD. The amount is sent as double.ToString() text, so it
-        /// follows the current culture's number format.
+        /// Sends a live transfer of 1 USD. The amount is sent in the invariant culture's number
+        /// format.
         /// </summary>
         public string TestGetTransfer(string o)
         {
