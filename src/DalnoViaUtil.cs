@@ -41,9 +41,9 @@ namespace BrisaRel
         public static string GetHashSha256(string text)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(text);
-            SHA256Managed hashstring = new SHA256Managed();
+            SHA256Managed sha256 = new SHA256Managed();
 
-            byte[] hash = hashstring.ComputeHash(bytes);
+            byte[] hash = sha256.ComputeHash(bytes);
             string hashString = string.Empty;
 
             foreach (byte x in hash)
