@@ -203,8 +203,6 @@ namespace BrisaRel.Api.Agents
                 data = new SortedDictionary<string, string>(StringComparer.Ordinal);
             }
 
-            // The URL is built before buildQuery, but buildQuery does not use it; the order only
-            // affects which values go into data.
             string req_url = url + action;
             data = buildQuery(data);
 
